@@ -421,13 +421,13 @@ namespace CommandQueue
                 if (!definition || visibleTiers.Contains(definition.tier)) continue;
                 // Tabs are decided with hidden items included, so a tier stays listed even when
                 // the current filters leave it empty. The grid content below excludes hidden ones.
-                if (plugin.GetAvailableItems(definition.tier, includeHidden: true).Count > 0)
+                if (plugin.GetAvailableItems(definition.tier, includeAllQualityLevels: true).Count > 0)
                     visibleTiers.Add(definition.tier);
             }
             TierOrder.Prioritize(visibleTiers);
             var tiers = new List<ItemTier?>(visibleTiers.Count + 1);
             foreach (var value in visibleTiers) tiers.Add(value);
-            if (plugin.GetAvailableEquipment(includeHidden: true).Count > 0)
+            if (plugin.GetAvailableEquipment(includeAllQualityLevels: true).Count > 0)
             {
                 // Equipment gets a null tier and sits before the first tier other than White,
                 // Green or Red, so it follows the core tiers. For [Tier1, Tier2, Tier3, VoidTier1]
@@ -445,10 +445,10 @@ namespace CommandQueue
                 resetScroll = true;
             }
             BuildTierTabs(tiers);
-            visibleItems = tier.HasValue ? plugin.GetAvailableItems(tier.Value, includeHidden: false)
+            visibleItems = tier.HasValue ? plugin.GetAvailableItems(tier.Value, includeAllQualityLevels: false)
                                          : Array.Empty<ItemDef>();
             visibleEquipment = tier.HasValue ? Array.Empty<EquipmentDef>()
-                                             : plugin.GetAvailableEquipment(includeHidden: false);
+                                             : plugin.GetAvailableEquipment(includeAllQualityLevels: false);
             var availableCount = visibleItems.Count + visibleEquipment.Count;
             var noun = tier.HasValue ? TierName(tier.Value).ToUpperInvariant() + " ITEMS" : "EQUIPMENT";
             itemTitle.text = noun + "  ·  " + availableCount;

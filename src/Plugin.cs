@@ -387,7 +387,7 @@ public sealed class Plugin : BaseUnityPlugin {
             return new QueueGroup(item.tier, level);
         // Quality pack items seen before the catalog is indexed get Unknown. TryGetPickupGroup
         // rejects them, so they are never queued or matched under a guessed group.
-        return new QueueGroup(item.tier, qualityPackItems.Contains(item) && !qualityIndexed ? QualityLevel.Unknown : QualityLevel.Common);
+        return new QueueGroup(item.tier, qualityPackItems.Contains(item) && !qualityIndexed ? QualityLevel.Unknown : QualityLevel.Standard);
     }
     internal QueueGroup GetQueueGroup(EquipmentDef equipment) {
         if (QualitySupported && qualityByEquipment.TryGetValue(equipment.equipmentIndex, out QualityLevel level))
@@ -395,7 +395,7 @@ public sealed class Plugin : BaseUnityPlugin {
         // Without the equipment quality method, Quality pack equipment stays Unknown even after
         // item indexing.
         return new QueueGroup(equipment, qualityPackEquipment.Contains(equipment) && (!qualityIndexed || getEquipmentQualityTier == null)
-            ? QualityLevel.Unknown : QualityLevel.Common);
+            ? QualityLevel.Unknown : QualityLevel.Standard);
     }
     private EquipmentDef GetBaseEquipment(EquipmentDef equipment) =>
         baseEquipmentByVariant.TryGetValue(equipment.equipmentIndex, out EquipmentDef baseEquipment) ? baseEquipment : equipment;
@@ -511,7 +511,7 @@ public sealed class Plugin : BaseUnityPlugin {
         GlobalEventManager.onCharacterPickupItem += OnNativePickupReceived;
     }
     private void RemovePickerHook() {
-        pickerHarmony.UnpatchSelf();
+        pickerHarmony.UnpatchAll(pickerHarmony.Id);
         GlobalEventManager.onCharacterPickupItem -= OnNativePickupReceived;
         pendingPickers.Clear();
         guestSelections.Clear();
@@ -830,7 +830,7 @@ public sealed class Plugin : BaseUnityPlugin {
         return (Action<PlayerCharacterMasterController>)method.CreateDelegate(typeof(Action<PlayerCharacterMasterController>));
     }
     private void RemoveInputHooks() {
-        inputHarmony.UnpatchSelf();
+        inputHarmony.UnpatchAll(inputHarmony.Id);
         suppressPrimary = null;
         suppressSecondary = null;
         suppressControllerActions = null;
