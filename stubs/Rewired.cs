@@ -75,7 +75,8 @@ namespace Rewired
     public static class GamepadElement
     {
         public const int A = 0, B = 1, X = 2, Y = 3, Start = 4, Back = 5, DPadUp = 6, DPadDown = 7, DPadLeft = 8, DPadRight = 9,
-            LeftStickX = 10, LeftStickY = 11, RightStickX = 12, RightStickY = 13, RightStickPress = 14, LeftTrigger = 15, RightTrigger = 16;
+            LeftStickX = 10, LeftStickY = 11, RightStickX = 12, RightStickY = 13, RightStickPress = 14, LeftTrigger = 15, RightTrigger = 16,
+            LeftBumper = 17, RightBumper = 18;
     }
 
     public sealed class ActionElementMap

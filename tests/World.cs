@@ -1,0 +1,33 @@
+using System;
+using System.IO;
+using CommandQueue.Example;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace CommandQueue.Tests;
+
+// The stand-in engine is global state: every test class joins this collection, and each test
+// plays its lines on a fresh host.
+[CollectionDefinition("World")]
+public sealed class World
+{
+    /// <summary>Plays the lines on a fresh host and returns what it printed.</summary>
+    internal static string Play(params string[] lines)
+    {
+        TextWriter console = Console.Out;
+        var output = new StringWriter();
+        Console.SetOut(output);
+        try
+        {
+            var host = new Host(Path.Combine(Path.GetTempPath(), "commandqueue-tests", Guid.NewGuid().ToString("N")));
+            foreach (string line in lines)
+            {
+                output.WriteLine("> " + line);
+                host.Run(line);
+            }
+        }
+        finally { Console.SetOut(console); }
+        return output.ToString();
+    }
+}
