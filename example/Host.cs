@@ -94,7 +94,7 @@ public sealed class Host
             case "scroll": Scroll(Rest(words, 2), float.Parse(words[1], CultureInfo.InvariantCulture)); break;
             case "cube": OpenCube(words); break;
             case "server": AnswerAsServer(words[1]); break;
-            case "option": SetOption(words[1], Rest(words, 2)); break;
+            case "option": SetOption(rest.Split('=')[0].Trim(), rest.Split('=')[1].Trim()); break;
             case "dialog": ShowDialog(words[1] == "open"); break;
             case "config": Console.Write(File.ReadAllText(Path.Combine(configFolder, "ror_mods.commandqueue.cfg"))); break;
             case "show": Show(); break;

@@ -13,14 +13,18 @@ namespace CommandQueue.Tests;
 public sealed class World
 {
     /// <summary>Plays the lines on a fresh host and returns what it printed.</summary>
-    internal static string Play(params string[] lines)
+    internal static string Play(params string[] lines) =>
+        PlayIn(Path.Combine(Path.GetTempPath(), "commandqueue-tests", Guid.NewGuid().ToString("N")), lines);
+
+    /// <summary>The same, with the plugin's config file in that folder.</summary>
+    internal static string PlayIn(string configFolder, params string[] lines)
     {
         TextWriter console = Console.Out;
         var output = new StringWriter();
         Console.SetOut(output);
         try
         {
-            var host = new Host(Path.Combine(Path.GetTempPath(), "commandqueue-tests", Guid.NewGuid().ToString("N")));
+            var host = new Host(configFolder);
             foreach (string line in lines)
             {
                 output.WriteLine("> " + line);
@@ -30,4 +34,7 @@ public sealed class World
         finally { Console.SetOut(console); }
         return output.ToString();
     }
+
+    /// <summary>What the last show printed.</summary>
+    internal static string LastScreen(string output) => output.Substring(output.LastIndexOf("--- screen", StringComparison.Ordinal));
 }
