@@ -244,7 +244,7 @@ public sealed class Host
         keyboard = new Controller("Keyboard", "Keyboard", ControllerType.Keyboard);
         mouse = new Controller("Mouse", "Mouse", ControllerType.Mouse);
         gamepad = new Controller("Gamepad", "Generic Gamepad", ControllerType.Joystick);
-        player = new Player(0);
+        player = new Player();
         player.controllers.AddController(keyboard);
         player.controllers.AddController(mouse);
         player.controllers.AddController(gamepad);

@@ -21,11 +21,9 @@ namespace BepInEx
         {
             this.GUID = GUID;
             this.Name = Name;
-            this.Version = Version;
         }
         public string GUID { get; }
         public string Name { get; }
-        public string Version { get; }
     }
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
@@ -33,13 +31,8 @@ namespace BepInEx
     {
         [Flags]
         public enum DependencyFlags { HardDependency = 1, SoftDependency = 2 }
-        public BepInDependency(string DependencyGUID, DependencyFlags Flags = DependencyFlags.HardDependency)
-        {
-            this.DependencyGUID = DependencyGUID;
-            this.Flags = Flags;
-        }
+        public BepInDependency(string DependencyGUID, DependencyFlags Flags = DependencyFlags.HardDependency) => this.DependencyGUID = DependencyGUID;
         public string DependencyGUID { get; }
-        public DependencyFlags Flags { get; }
     }
 
     public static class Paths
@@ -178,7 +171,6 @@ namespace BepInEx.Configuration
         internal ConfigEntry(ConfigDefinition definition, ConfigDescription description, T defaultValue)
             : base(definition, description, typeof(T)) => value = Clamp(defaultValue);
 
-        public event EventHandler SettingChanged;
         // Setting the value saves the file.
         public T Value
         {
@@ -189,7 +181,6 @@ namespace BepInEx.Configuration
                 if (Equals(this.value, value)) return;
                 this.value = value;
                 file?.Save();
-                SettingChanged?.Invoke(this, EventArgs.Empty);
             }
         }
         public override object BoxedValue { get => Value; set => Value = (T)value; }

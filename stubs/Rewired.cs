@@ -96,8 +96,6 @@ namespace Rewired
 
     public sealed class Player
     {
-        public Player(int id) => this.id = id;
-        public int id { get; }
         public ControllerHelper controllers { get; } = new ControllerHelper();
 
         private IEnumerable<ActionElementMap> Maps(int actionId) => controllers.maps.all.Where(map => map.actionId == actionId);

@@ -15,7 +15,6 @@ namespace RoR2.UI
     public class MPEventSystem : EventSystem
     {
         public enum InputSource { MouseAndKeyboard, Gamepad }
-        public const int PauseAction = 25;
 
         public Player player;
         /// <summary>Set by the host from the player's last input.</summary>
@@ -193,11 +192,8 @@ namespace RoR2.UI
     /// <summary>The Command picker's panel: a button per option.</summary>
     public class PickupPickerPanel : MonoBehaviour
     {
-        public PickupPickerController pickerController;
-
         internal void Initialize(PickupPickerController picker)
         {
-            pickerController = picker;
             for (int i = 0; i < picker.options.Length; i++)
             {
                 int index = i;

@@ -21,9 +21,7 @@ namespace HG
     public readonly struct ReadOnlyArray<T> : IEnumerable<T>
     {
         private readonly T[] items;
-        public ReadOnlyArray(T[] items) => this.items = items ?? Array.Empty<T>();
-        public int Length => items.Length;
-        public T this[int index] => items[index];
+        public ReadOnlyArray(T[] items) => this.items = items;
         public IEnumerator<T> GetEnumerator() => ((IEnumerable<T>)items).GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => items.GetEnumerator();
     }
