@@ -116,9 +116,16 @@ public sealed class RuleTests
         Assert.Equal("2b,1a", All(queue));
     }
 
-    // Picks sit in rows of PickColumns, so their centre is the column. Other sections are one row.
+    // Picks sit in rows of PickColumns, so their centre is the column. Tabs are twice as wide as
+    // filters, so filter 1 lies halfway between the two tabs. Tests that take a QueueSection are
+    // internal, as the enum is; xunit runs them all the same.
     private static QueueNavigation Navigation(int filters, int tiers, int stacks, int picks, int firstStack = 0, int firstPick = 0)
-        => new QueueNavigation((section, index) => section == QueueSection.Picks ? index % QueueNavigation.PickColumns : index)
+        => new QueueNavigation((section, index) => section switch
+        {
+            QueueSection.Picks => index % QueueNavigation.PickColumns,
+            QueueSection.Tabs => index * 2,
+            _ => index,
+        })
         {
             FilterCount = filters,
             TierCount = tiers,
@@ -157,11 +164,12 @@ public sealed class RuleTests
         => AssertFocus(expected, 3, Navigation(3, 5, 5, 12).Move(new QueueFocus(section, 3), horizontal, vertical));
 
     [Theory]
-    [InlineData(QueueSection.Tiers, 3, QueueSection.Stacks, 10)]
-    [InlineData(QueueSection.Tiers, 30, QueueSection.Stacks, 25)]
-    [InlineData(QueueSection.Stacks, 5, QueueSection.Picks, 21)]
-    internal void Move_Down_ChoosesTheNearestVisibleStackOrPick(QueueSection section, int index, QueueSection expected, int expectedIndex)
-        => AssertFocus(expected, expectedIndex, Navigation(3, 40, 40, 40, 10, 16).Move(new QueueFocus(section, index), 0, -1));
+    [InlineData(QueueSection.Tiers, 3, -1, QueueSection.Stacks, 10)]
+    [InlineData(QueueSection.Tiers, 30, -1, QueueSection.Stacks, 25)]
+    [InlineData(QueueSection.Stacks, 5, -1, QueueSection.Picks, 21)]
+    [InlineData(QueueSection.Filters, 1, 1, QueueSection.Tabs, 0)]
+    internal void Move_IntoAnotherSection_ChoosesTheNearestVisibleItem(QueueSection section, int index, int vertical, QueueSection expected, int expectedIndex)
+        => AssertFocus(expected, expectedIndex, Navigation(3, 40, 40, 40, 10, 16).Move(new QueueFocus(section, index), 0, vertical));
 
     [Theory]
     [InlineData(QueueSection.Filters, 2, -1, QueueSection.Picks)]
