@@ -137,6 +137,17 @@ public sealed class JobTests
     }
 
     [Fact]
+    public void RemoveFromQueue_APressMadeBeforeTheQueueChangedRemovesNothing()
+    {
+        // The cube takes the queued Syringe while the button is held, so the pressed tile now shows
+        // Tougher Times.
+        string screen = LastScreen(PlayQueue("click grid:Syringe", "click grid:Tougher Times", "press queue:Syringe", "cube Syringe", "frame 2",
+            "release queue:Tougher Times", "show"));
+        Assert.Contains("QUEUE  ·  1", screen);
+        Assert.Contains("queue:Tougher Times", screen);
+    }
+
+    [Fact]
     public void ItemDetails_ShowTheHoveredItem()
     {
         string screen = LastScreen(PlayQueue("hover grid:Tougher Times", "show"));
