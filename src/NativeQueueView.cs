@@ -419,8 +419,8 @@ namespace CommandQueue
             foreach (var definition in ItemTierCatalog.allItemTierDefs)
             {
                 if (!definition || visibleTiers.Contains(definition.tier)) continue;
-                // Tabs are decided with hidden items included, so a tier stays listed even when
-                // the current filters leave it empty. The grid content below excludes hidden ones.
+                // Tabs are decided with every quality level included, so a tier stays listed even
+                // when the level filter leaves it empty. The grid content below is filtered.
                 if (plugin.GetAvailableItems(definition.tier, includeAllQualityLevels: true).Count > 0)
                     visibleTiers.Add(definition.tier);
             }
