@@ -109,10 +109,8 @@ public sealed class JobTests
     [InlineData("OfficialItemsOnly = False\nItemSource = Official", "[ON] OFFICIAL ONLY")]
     public void SourceFilter_ASavedSourceWinsOverTheLegacyFlag(string saved, string shown)
     {
-        string folder = Path.Combine(Path.GetTempPath(), "commandqueue-tests", Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(folder);
-        File.WriteAllText(Path.Combine(folder, "ror_mods.commandqueue.cfg"), "[Browser]\n" + saved + "\n");
-        Assert.Contains(shown, LastScreen(PlayIn(folder, content.Concat(queueTab).Append("show").ToArray())));
+        Assert.Contains(shown, LastScreen(PlayWithConfig("ror_mods.commandqueue.cfg", "[Browser]\n" + saved + "\n",
+            content.Concat(queueTab).Append("show").ToArray())));
     }
 
     [Fact]
@@ -205,15 +203,12 @@ public sealed class JobTests
     [InlineData(200, ">* grid:Item 15")]
     public void Gamepad_AHeldDirectionRepeatsAfterADelayScaledBySensitivity(int sensitivity, string focused)
     {
-        string folder = Path.Combine(Path.GetTempPath(), "commandqueue-tests", Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(folder);
-        File.WriteAllText(Path.Combine(folder, "ror_mods.commandqueue.cfg"), "[Controller]\nSensitivity = " + sensitivity + "\n");
         string[] items = Enumerable.Range(10, 8).Select(i => "item RoR2.BaseContent Tier1 Item " + i).ToArray();
         // From Item 12, a press moves at once; at Sensitivity 100 the first repeat waits 0.175 s (10.5
         // frames) and later ones 0.08 s.
         string[] lines = items.Concat(new[] { "start", "tap Back", "tap DPadDown", "tap DPadDown", "tap DPadLeft", "tap DPadLeft", "tap DPadLeft",
             "down DPadRight", "frame 12", "show" }).ToArray();
-        Assert.Contains(focused, LastScreen(PlayIn(folder, lines)));
+        Assert.Contains(focused, LastScreen(PlayWithConfig("ror_mods.commandqueue.cfg", "[Controller]\nSensitivity = " + sensitivity + "\n", lines)));
     }
 
     [Fact]
@@ -237,10 +232,7 @@ public sealed class JobTests
     [Fact]
     public void Gameplay_RightStickModeStopsCameraLook()
     {
-        string folder = Path.Combine(Path.GetTempPath(), "commandqueue-tests", Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(folder);
-        File.WriteAllText(Path.Combine(folder, "ror_mods.commandqueue.cfg"), "[Controller]\nQueue Navigation = RightStick\n");
-        string screen = LastScreen(PlayIn(folder, content.Concat(new[] { "start", "tap Back", "axis RightStickY -1", "frame", "show" }).ToArray()));
+        string screen = LastScreen(PlayWithConfig("ror_mods.commandqueue.cfg", "[Controller]\nQueue Navigation = RightStick\n", content.Concat(new[] { "start", "tap Back", "axis RightStickY -1", "frame", "show" }).ToArray()));
         Assert.Contains("[RS]  MOVE", screen);
         Assert.Contains(">* WHITE", screen);
         Assert.Contains("camera look off", screen);

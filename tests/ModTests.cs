@@ -22,14 +22,6 @@ public sealed class ModTests
     private static string[] Lines(params string[][] parts) => parts.SelectMany(part => part).ToArray();
 
     // Plays the lines on a fresh host whose config folder already holds that file.
-    private static string PlayWithConfig(string file, string text, params string[] lines)
-    {
-        string folder = Path.Combine(Path.GetTempPath(), "commandqueue-tests", Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(folder);
-        File.WriteAllText(Path.Combine(folder, file), text);
-        return World.PlayIn(folder, lines);
-    }
-
     [Fact]
     public void Quality_SourceIsSaved_VariantsQueuePerGroup_AndEquipmentVariantsFollowTheirBase()
     {
@@ -86,7 +78,7 @@ public sealed class ModTests
     [InlineData("Rare", "Rare", 1)]
     public void Quality_StoredLevel_OnlyASingleLevelSurvivesLoading(string stored, string loaded, int shown)
     {
-        string output = PlayWithConfig("ror_mods.commandqueue.cfg", "[Browser]\nItemSource = Quality\nQualityLevels = " + stored + "\n",
+        string output = World.PlayWithConfig("ror_mods.commandqueue.cfg", "[Browser]\nItemSource = Quality\nQualityLevels = " + stored + "\n",
             Lines(QualityWorld, OpenQueue, new[] { "config", "show" }));
 
         Assert.Contains("QualityLevels = " + loaded + "\n", output);
@@ -111,7 +103,7 @@ public sealed class ModTests
     [Fact]
     public void Details_WithTheModsSettingOff_ShowThePlainDescription()
     {
-        string output = PlayWithConfig("droppod.lookingglass.cfg", "[Settings]\nFull Item Description In HUD = false\n",
+        string output = World.PlayWithConfig("droppod.lookingglass.cfg", "[Settings]\nFull Item Description In HUD = false\n",
             Lines(DetailsWorld, new[] { "hover grid:Syringe", "show" }));
 
         Assert.Contains("  Syringe\n  Attack speed\ndropped:", output);

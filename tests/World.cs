@@ -35,6 +35,15 @@ public sealed class World
         return output.ToString();
     }
 
+    /// <summary>Plays the lines with a config file saved before the start.</summary>
+    internal static string PlayWithConfig(string file, string text, params string[] lines)
+    {
+        string folder = Path.Combine(Path.GetTempPath(), "commandqueue-tests", Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(folder);
+        File.WriteAllText(Path.Combine(folder, file), text);
+        return PlayIn(folder, lines);
+    }
+
     /// <summary>What the last show printed.</summary>
     internal static string LastScreen(string output) => output.Substring(output.LastIndexOf("--- screen", StringComparison.Ordinal));
 }
