@@ -506,7 +506,9 @@ public sealed class Host
         switch (answer)
         {
             case "ack":
+                // The server took the choice: the panel closes and the cube lets the player go.
                 cube.RpcHandlePickupSelected(index);
+                prompt.SetParticipantMaster(null);
                 break;
             case "drop":
                 cube.DropPickup(pickup);
@@ -532,10 +534,12 @@ public sealed class Host
     {
         if (open && !dialog)
         {
-            dialog = new GameObject("SimpleDialogBox", typeof(RectTransform), typeof(MPEventSystemLocator), typeof(SimpleDialogBox), typeof(CursorOpener))
+            dialog = new GameObject("SimpleDialogBox", typeof(RectTransform), typeof(MPEventSystemLocator), typeof(SimpleDialogBox))
                 .GetComponent<SimpleDialogBox>();
             dialog.GetComponent<MPEventSystemLocator>().eventSystem = eventSystem;
             dialog.rootObject = dialog.gameObject;
+            // Added once the event system is set, so the dialog opens that player's cursor.
+            dialog.gameObject.AddComponent<CursorOpener>();
         }
         else if (!open && dialog) Engine.DestroyImmediate(dialog.gameObject);
     }

@@ -43,7 +43,6 @@ namespace BepInEx
 
     public sealed class PluginInfo
     {
-        public BepInPlugin Metadata { get; internal set; }
         public BaseUnityPlugin Instance { get; internal set; }
     }
 
@@ -53,13 +52,11 @@ namespace BepInEx
         {
             BepInPlugin metadata = GetType().GetCustomAttribute<BepInPlugin>();
             if (!Chainloader.PluginInfos.TryGetValue(metadata.GUID, out PluginInfo info))
-                Chainloader.PluginInfos[metadata.GUID] = info = new PluginInfo { Metadata = metadata };
+                Chainloader.PluginInfos[metadata.GUID] = info = new PluginInfo();
             info.Instance = this;
-            Info = info;
             Logger = new ManualLogSource(metadata.Name);
             Config = new ConfigFile(Path.Combine(Paths.ConfigPath, metadata.GUID + ".cfg"));
         }
-        public PluginInfo Info { get; }
         protected ConfigFile Config { get; }
         protected ManualLogSource Logger { get; }
     }
@@ -83,7 +80,7 @@ namespace BepInEx.Bootstrap
             {
                 if (!loaded.Add(id) || !byId.TryGetValue(id, out Type type)) return;
                 foreach (BepInDependency dependency in type.GetCustomAttributes<BepInDependency>()) Load(dependency.DependencyGUID);
-                PluginInfos[id] = new PluginInfo { Metadata = type.GetCustomAttribute<BepInPlugin>() };
+                PluginInfos[id] = new PluginInfo();
                 new GameObject(id).AddComponent(type);
             }
             foreach (string id in byId.Keys) Load(id);
@@ -137,12 +134,7 @@ namespace BepInEx.Configuration
 
     public sealed class ConfigDescription
     {
-        public ConfigDescription(string description, AcceptableValueBase acceptableValues = null)
-        {
-            Description = description;
-            AcceptableValues = acceptableValues;
-        }
-        public string Description { get; }
+        public ConfigDescription(string description, AcceptableValueBase acceptableValues = null) => AcceptableValues = acceptableValues;
         public AcceptableValueBase AcceptableValues { get; }
     }
 

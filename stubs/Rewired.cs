@@ -9,8 +9,8 @@ using UnityEngine.EventSystems;
 
 namespace Rewired
 {
-    public enum ControllerType { Keyboard, Mouse, Joystick, Custom }
-    public enum AxisRange { Full, Positive, Negative }
+    public enum ControllerType { Keyboard, Mouse, Joystick }
+    public enum AxisRange { Full }
 
     public sealed class InputAction
     {
@@ -147,7 +147,6 @@ namespace Rewired
     public interface IControllerTemplateButton
     {
         bool value { get; }
-        bool valuePrev { get; }
         bool justPressed { get; }
         bool exists { get; }
         IControllerTemplateButtonSource source { get; }
@@ -227,7 +226,6 @@ namespace Rewired
             public bool hasTarget => true;
             public bool exists => true;
             bool IControllerTemplateButton.value => controller.GetValue(elementIdentifierId) > .5f;
-            bool IControllerTemplateButton.valuePrev => controller.GetPrevious(elementIdentifierId) > .5f;
             public bool justPressed => controller.GetValue(elementIdentifierId) > .5f && controller.GetPrevious(elementIdentifierId) <= .5f;
             float IControllerTemplateAxis.value => controller.GetValue(elementIdentifierId);
             float IControllerTemplateAxis.valuePrev => controller.GetPrevious(elementIdentifierId);

@@ -133,8 +133,8 @@ namespace RoR2
     public static class ItemTierCatalog
     {
         public static ItemTierDef[] allItemTierDefs { get; private set; } = Array.Empty<ItemTierDef>();
-        // One definition per tier the items use, in the tiers' own order.
-        internal static void Build() => allItemTierDefs = ItemCatalog.allItemDefs.Select(item => item.tier).Distinct().OrderBy(tier => tier)
+        // One definition per tier the items use, in the order the content first gives them.
+        internal static void Build() => allItemTierDefs = ItemCatalog.allItemDefs.Select(item => item.tier).Distinct()
             .Select(tier =>
             {
                 var definition = ScriptableObject.CreateInstance<ItemTierDef>();
@@ -306,17 +306,18 @@ namespace RoR2
     {
         public struct ButtonState
         {
-            private bool suppressed;
+            private bool held, suppressed;
             public bool down { get; private set; }
             public void PushState(bool pressed)
             {
+                held = pressed;
                 if (!pressed) suppressed = false;
                 down = pressed && !suppressed;
             }
-            // A suppressed button reads up until it is released.
+            // A held button that is suppressed reads up until it is released.
             public void SuppressUntilReleased()
             {
-                suppressed = true;
+                suppressed = held;
                 down = false;
             }
         }

@@ -105,7 +105,7 @@ namespace UnityEngine.UI
 
     public struct Navigation
     {
-        public enum Mode { None, Horizontal, Vertical, Automatic, Explicit }
+        public enum Mode { None, Automatic, Explicit }
         public Mode mode;
         public Selectable selectOnUp, selectOnDown, selectOnLeft, selectOnRight;
     }
@@ -148,7 +148,6 @@ namespace UnityEngine.UI
         public virtual Selectable FindSelectableOnLeft() => navigation.mode == Navigation.Mode.Explicit ? navigation.selectOnLeft : null;
         public virtual Selectable FindSelectableOnRight() => navigation.mode == Navigation.Mode.Explicit ? navigation.selectOnRight : null;
 
-        protected virtual void OnEnable() { }
         protected virtual void OnDisable() { }
     }
 
@@ -171,14 +170,14 @@ namespace UnityEngine.UI
 
     public sealed class Scrollbar : Selectable
     {
-        public enum Direction { LeftToRight, RightToLeft, BottomToTop, TopToBottom }
+        public enum Direction { BottomToTop }
         public RectTransform handleRect;
         public Direction direction;
     }
 
     public class ScrollRect : MonoBehaviour, IScrollHandler
     {
-        public enum MovementType { Unrestricted, Elastic, Clamped }
+        public enum MovementType { Elastic, Clamped }
         public class ScrollRectEvent : UnityEvent<Vector2> { }
         public RectTransform content;
         public RectTransform viewport;

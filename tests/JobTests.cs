@@ -14,12 +14,13 @@ public sealed class JobTests
 {
     private static readonly string[] content =
     {
+        "item RoR2.BaseContent Lunar Glass | Glass.",
+        "item RoR2.DLC2 VoidTier1 Lenses | Void crits.",
+        "item RoR2.BaseContent Tier3 Behemoth | Explodes.",
         "item RoR2.BaseContent Tier1 Syringe | Attack speed.",
         "item RoR2.BaseContent Tier1 Tougher Times | Block damage.",
         "item RoR2.BaseContent Tier1 hidden Hidden Token",
         "item RoR2.DLC1 Tier2 Ukulele | Lightning.",
-        "item RoR2.DLC2 VoidTier1 Lenses | Void crits.",
-        "item RoR2.BaseContent Lunar Glass | Glass.",
         "item SomeMod.Items Tier1 Widget | Modded.",
         "equipment RoR2.BaseContent normal Fruit | Heals.",
         "equipment RoR2.BaseContent normal nodrop Locked Fruit",
@@ -48,7 +49,7 @@ public sealed class JobTests
     public void OfficialIndex_CountsOnlyTheOfficialPacks()
     {
         string output = Play(content.Append("item RoR2.DLC4 Tier3 Late Item").Append("item RoR2.DLC9 Tier3 Not Official").Append("start").ToArray());
-        Assert.Contains("Indexed 7 official item definitions.", output);
+        Assert.Contains("Indexed 8 official item definitions.", output);
     }
 
     [Fact]
@@ -69,7 +70,7 @@ public sealed class JobTests
     public void Browser_OrdersTiersAndListsAvailableItemsScaledToTheScreen()
     {
         string screen = LastScreen(Play(content.Prepend("screen 1000 600").Concat(queueTab).Append("show").ToArray()));
-        string[] tabs = { "WHITE", "GREEN", "EQUIPMENT", "LUNAR", "VOID WHITE" };
+        string[] tabs = { "WHITE", "GREEN", "RED", "EQUIPMENT", "LUNAR", "VOID WHITE" };
         Assert.Equal(tabs, screen.Split('\n').Select(line => line.Trim()).Where(tabs.Contains).ToArray());
         Assert.Contains("WHITE ITEMS  ·  2", screen);
         Assert.DoesNotContain("Hidden Token", screen);
