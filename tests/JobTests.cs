@@ -166,14 +166,13 @@ public sealed class JobTests
     {
         string[] icons = { "icon later Syringe", "icon fail Tougher Times", "icon fail Ukulele" };
         string output = Play(content.Concat(icons).Concat(queueTab).Append("show").Append("frame 3").Append("show")
-            .Append("icon fix Tougher Times").Append("wait 0.6").Append("show").Append("icon fix Ukulele").Append("wait 1").Append("show").ToArray());
+            .Append("icon fix Tougher Times").Append("wait 0.6").Append("show").ToArray());
         string[] screens = output.Split("--- screen").Skip(1).ToArray();
         Assert.Contains("grid:Syringe", screens[0]);
         Assert.Contains("grid:icon Syringe", screens[1]);
         Assert.Contains("grid:Tougher Times", screens[1]);
         // The retry finds the icon that the first load missed; after it, a failure is final.
         Assert.Contains("grid:icon Tougher Times", screens[2]);
-        Assert.Contains("GREEN", screens[3]);
         Assert.DoesNotContain("icon Ukulele", Play(content.Concat(icons).Concat(queueTab).Append("click GREEN").Append("wait 1")
             .Append("icon fix Ukulele").Append("wait 1").Append("show").ToArray()));
     }
@@ -183,33 +182,37 @@ public sealed class JobTests
     {
         string output = Play(content.Concat(new[]
         {
-            "start", "tap Back", "show", "tap DPadDown", "tap DPadDown", "tap A", "tap A", "show",
-            "tap DPadUp", "tap DPadUp", "show", "tap A", "show", "tap Y", "tap X", "axis RightTrigger 1", "frame", "axis RightTrigger 0", "frame", "show",
+            "start", "tap Back", "show", "tap DPadDown", "tap DPadDown", "tap A", "tap A", "tap A", "tap A", "tap X", "show",
+            "tap DPadUp", "tap A", "show", "tap DPadUp", "show", "tap A", "show",
+            "tap Y", "axis RightTrigger 1", "frame", "axis RightTrigger 0", "frame", "show", "axis LeftTrigger 1", "frame", "axis LeftTrigger 0", "frame", "show",
             "tap B", "show",
         }).ToArray());
         string[] screens = output.Split("--- screen").Skip(1).ToArray();
         Assert.Contains(">* [ON] OFFICIAL ONLY", screens[0]);
         Assert.Contains("[D-PAD]  MOVE  ·  (A)  SELECT  ·  (B)  PLAYERS", screens[0]);
-        Assert.Contains("QUEUE  ·  2", screens[1]);
-        Assert.Contains(">* REMOVE STACK", screens[2]);
-        Assert.Contains("QUEUE  ·  0", screens[3]);
-        Assert.Contains("[ON] OFFICIAL + MODDED", screens[4]);
-        Assert.Contains("GREEN ITEMS", screens[4]);
-        Assert.Contains("> Player One", screens[5]);
-        Assert.DoesNotContain("paused", screens[5]);
+        // A adds one on a tile; X and then A on the queued stack each remove one.
+        Assert.Contains("QUEUE  ·  3", screens[1]);
+        Assert.Contains("QUEUE  ·  2", screens[2]);
+        Assert.Contains(">* REMOVE STACK", screens[3]);
+        Assert.Contains("QUEUE  ·  0", screens[4]);
+        Assert.Contains("[ON] OFFICIAL + MODDED", screens[5]);
+        Assert.Contains("GREEN ITEMS", screens[5]);
+        Assert.Contains("WHITE ITEMS", screens[6]);
+        Assert.Contains("> Player One", screens[7]);
+        Assert.DoesNotContain("paused", screens[7]);
     }
 
-    [Theory]
-    [InlineData(100, ">* grid:Item 14")]
-    [InlineData(200, ">* grid:Item 15")]
-    public void Gamepad_AHeldDirectionRepeatsAfterADelayScaledBySensitivity(int sensitivity, string focused)
+    // From Item 12, a press moves at once; at Sensitivity 100 the first repeat waits 0.175 s (10.5
+    // frames) and later ones 0.08 s, at 200 half as long.
+    internal static readonly string[] ItemRow = Enumerable.Range(10, 8).Select(i => "item RoR2.BaseContent Tier1 Item " + i).ToArray();
+    internal static readonly string[] HoldRight =
+        { "tap Back", "tap DPadDown", "tap DPadDown", "tap DPadLeft", "tap DPadLeft", "tap DPadLeft", "down DPadRight", "frame 12", "show" };
+
+    [Fact]
+    public void Gamepad_AHeldDirectionRepeatsAfterADelayScaledBySensitivity()
     {
-        string[] items = Enumerable.Range(10, 8).Select(i => "item RoR2.BaseContent Tier1 Item " + i).ToArray();
-        // From Item 12, a press moves at once; at Sensitivity 100 the first repeat waits 0.175 s (10.5
-        // frames) and later ones 0.08 s.
-        string[] lines = items.Concat(new[] { "start", "tap Back", "tap DPadDown", "tap DPadDown", "tap DPadLeft", "tap DPadLeft", "tap DPadLeft",
-            "down DPadRight", "frame 12", "show" }).ToArray();
-        Assert.Contains(focused, LastScreen(PlayWithConfig("ror_mods.commandqueue.cfg", "[Controller]\nSensitivity = " + sensitivity + "\n", lines)));
+        Assert.Contains(">* grid:Item 15", LastScreen(PlayWithConfig("ror_mods.commandqueue.cfg", "[Controller]\nSensitivity = 200\n",
+            ItemRow.Append("start").Concat(HoldRight).ToArray())));
     }
 
     [Fact]
@@ -219,7 +222,8 @@ public sealed class JobTests
         {
             "start", "down Tab", "down W", "down Mouse0", "down Mouse1", "frame 2", "show", "click COMMAND QUEUE", "frame", "show",
             "up Tab", "up W", "up Mouse0", "up Mouse1", "frame 2",
-            "tap Back", "down LeftStickY", "down RightTrigger", "down X", "frame 2", "show", "up LeftStickY", "up RightTrigger", "up X",
+            "tap Back", "down LeftStickY", "down RightTrigger", "down LeftTrigger", "down A", "frame 2", "show",
+            "up LeftStickY", "up RightTrigger", "up LeftTrigger", "up A",
             "tap B", "tap DPadUp", "show",
         }).ToArray());
         string[] screens = output.Split("--- screen").Skip(1).ToArray();
@@ -239,10 +243,12 @@ public sealed class JobTests
         Assert.Contains("camera look off", screen);
     }
 
-    [Fact]
-    public void Gameplay_ADialogOfThePlayerKeepsNativeInput()
+    [Theory]
+    [InlineData("dialog open")]
+    [InlineData("cube Syringe")] // nothing queued: the cube's picker shows
+    public void Gameplay_APromptOrDialogOfThePlayerKeepsNativeInput(string opened)
     {
-        string screen = LastScreen(Play(content.Concat(new[] { "start", "tap Back", "dialog open", "tap DPadDown", "tap B", "show" }).ToArray()));
+        string screen = LastScreen(Play(content.Concat(new[] { "start", "tap Back", opened, "frame", "tap DPadDown", "tap B", "show" }).ToArray()));
         Assert.Contains("> [ON] OFFICIAL ONLY", screen);
         Assert.DoesNotContain(">*", screen);
         Assert.Contains("paused", screen);

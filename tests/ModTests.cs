@@ -53,6 +53,10 @@ public sealed class ModTests
         Assert.Contains("  WHITE\n> EQUIPMENT\n", shows[2]);
         Assert.Contains("EQUIPMENT  ·  0\n  grid:No available equipment matches these filters.", shows[2]);
         Assert.Contains("QualityLevels = Rare", output);
+        // The gamepad's R3 steps through the same levels, from All.
+        output = World.Play(Lines(QualityWorld, new[] { "start", "tap Back", "tap Y", "tap Y", "tap RightStickPress", "tap RightStickPress", "show", "config" }));
+        Assert.Contains("WHITE ITEMS  ·  1\n  grid:Syringe Rare\n  ITEM DETAILS", output);
+        Assert.Contains("QualityLevels = Rare", output);
     }
 
     [Theory]
@@ -111,12 +115,15 @@ public sealed class ModTests
     [Fact]
     public void Options_ControllerSettingsAreRegistered_AndChangingThemChangesThePlugin()
     {
-        string output = World.Play("mod options", "item RoR2.BaseContent tier1 Syringe", "start",
-            "option Queue Navigation = RightStick", "option Sensitivity = 500", "config", "tap Back", "show");
+        string output = World.Play(Lines(new[] { "mod options" }, JobTests.ItemRow, new[] { "start", "option Sensitivity = 500" }, JobTests.HoldRight,
+            new[] { "up DPadRight", "option Queue Navigation = RightStick", "config", "frame", "show" }));
+        string[] shows = output.Split("--- screen");
 
         Assert.Contains("[options] CommandQueuePlus (ror_mods.commandqueue): Queue Navigation: RightStick [DPad, RightStick]", output);
         Assert.Contains("[options] CommandQueuePlus (ror_mods.commandqueue): Sensitivity: 200 [50-200]", output);
         Assert.Contains("Queue Navigation = RightStick\nSensitivity = 200\n", output);
-        Assert.Contains("  [RS]  MOVE", output);
+        // The held direction repeats as often as Sensitivity 200 allows.
+        Assert.Contains(">* grid:Item 15", shows[1]);
+        Assert.Contains("  [RS]  MOVE", shows[2]);
     }
 }

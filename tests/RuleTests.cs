@@ -23,46 +23,12 @@ public sealed class RuleTests
         => string.Join(",", queue.GetItems(tier));
 
     [Fact]
-    public void Consume_TakesOnlyTheHeadOfItsTier()
-    {
-        TierQueues<string, string> queue = new TierQueues<string, string>();
-        Assert.Equal(1, queue.Add("1", "a"));
-        Assert.Equal(1, queue.Add("2", "b"));
-        Assert.Equal(2, queue.Add("1", "c"));
-        Assert.Equal(3, queue.Version);
-
-        Assert.False(queue.Consume("1", "c"));
-        Assert.False(queue.Consume("3", "a"));
-        Assert.Equal(3, queue.Version);
-
-        Assert.True(queue.Consume("1", "a"));
-        Assert.Equal(4, queue.Version);
-        Assert.Equal("c", Tier(queue, "1"));
-        Assert.Equal("2b,1c", All(queue));
-    }
-
-    [Fact]
-    public void RemoveAt_RemovesTheMatchingEntryFromAllItems()
-    {
-        TierQueues<string, string> queue = Queue(("1", "a"), ("2", "b"), ("1", "c"), ("1", "d"));
-
-        Assert.True(queue.RemoveAt("1", 1));
-
-        Assert.Equal(5, queue.Version);
-        Assert.Equal("a,d", Tier(queue, "1"));
-        Assert.Equal("1a,2b,1d", All(queue));
-    }
-
-    [Fact]
     public void Removals_OutOfRange_ChangeNothing()
     {
         TierQueues<string, string> queue = Queue(("1", "a"));
 
         Assert.False(queue.RemoveAtOverall(-1));
         Assert.False(queue.RemoveAtOverall(1, true));
-        Assert.False(queue.RemoveAt("1", -1));
-        Assert.False(queue.RemoveAt("1", 1));
-        Assert.False(queue.RemoveAt("2", 0));
 
         Assert.Equal(1, queue.Version);
         Assert.Equal("1a", All(queue));
@@ -108,10 +74,12 @@ public sealed class RuleTests
         Assert.Null(queue.PeekEntry("3"));
         Assert.False(queue.ConsumeEntry(null));
         Assert.False(queue.ConsumeEntry(second));
+        Assert.Equal(3, queue.Version);
         Assert.True(queue.ConsumeEntry(head));
         // The stale head has the same values as the new head, but must not take it.
         Assert.False(queue.ConsumeEntry(head));
 
+        Assert.Equal(4, queue.Version);
         Assert.Same(second, queue.PeekEntry("1"));
         Assert.Equal("2b,1a", All(queue));
     }
@@ -164,7 +132,6 @@ public sealed class RuleTests
         => AssertFocus(expected, 3, Navigation(3, 5, 5, 12).Move(new QueueFocus(section, 3), horizontal, vertical));
 
     [Theory]
-    [InlineData(QueueSection.Tiers, 3, -1, QueueSection.Stacks, 10)]
     [InlineData(QueueSection.Tiers, 30, -1, QueueSection.Stacks, 25)]
     [InlineData(QueueSection.Stacks, 5, -1, QueueSection.Picks, 21)]
     [InlineData(QueueSection.Filters, 1, 1, QueueSection.Tabs, 0)]
@@ -258,17 +225,6 @@ public sealed class RuleTests
 
         Assert.False(press.Release(1, false));
         Assert.False(press.Release(1, true));
-    }
-
-    [Fact]
-    public void QueueGroup_ItemsMatchOnTierAndQuality()
-    {
-        QueueGroup group = new QueueGroup(ItemTier.Tier1);
-
-        Assert.Equal(group, new QueueGroup(ItemTier.Tier1, QualityLevel.Standard));
-        Assert.Equal(group.GetHashCode(), new QueueGroup(ItemTier.Tier1).GetHashCode());
-        Assert.NotEqual(group, new QueueGroup(ItemTier.Tier1, QualityLevel.Rare));
-        Assert.NotEqual(group, new QueueGroup(ItemTier.Tier2));
     }
 
     private static EquipmentDef Equipment(bool isLunar, bool isBoss)

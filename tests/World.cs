@@ -12,7 +12,7 @@ namespace CommandQueue.Tests;
 [CollectionDefinition("World")]
 public sealed class World
 {
-    /// <summary>Plays the lines on a fresh host and returns what it printed.</summary>
+    /// <summary>Plays the lines on a fresh host and returns what it printed; every line must be understood.</summary>
     internal static string Play(params string[] lines) =>
         PlayIn(Path.Combine(Path.GetTempPath(), "commandqueue-tests", Guid.NewGuid().ToString("N")), lines);
 
@@ -32,6 +32,8 @@ public sealed class World
             }
         }
         finally { Console.SetOut(console); }
+        Assert.DoesNotContain("[host] nothing on screen", output.ToString());
+        Assert.DoesNotContain("[host] unknown line", output.ToString());
         return output.ToString();
     }
 
