@@ -76,7 +76,7 @@ namespace RoR2
 {
     public enum ItemIndex { None = -1 }
     public enum EquipmentIndex { None = -1 }
-    public enum ItemTier { Tier1, Tier2, Tier3, Lunar, Boss, NoTier, VoidTier1, VoidTier2, VoidTier3, VoidBoss }
+    public enum ItemTier { Tier1, Tier2, Tier3, Lunar, Boss, VoidTier1, VoidTier2, VoidTier3, VoidBoss }
 
     public class ItemDef : ScriptableObject
     {
@@ -243,7 +243,8 @@ namespace RoR2
         public void DisablePickup(PickupIndex index)
         {
             if (unavailable.Add(index)) onAvailablePickupsModified?.Invoke(this);
-        }    }
+        }
+    }
 
     public class Stage : MonoBehaviour
     {
@@ -396,7 +397,8 @@ namespace RoR2
         {
             if (body.master && body.master.inventory) body.master.inventory.GivePickup(pickup, count);
             onCharacterPickupItem?.Invoke(body, pickup, count);
-        }    }
+        }
+    }
 
     public class GenericPickupController : MonoBehaviour
     {

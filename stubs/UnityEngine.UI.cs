@@ -107,7 +107,7 @@ namespace UnityEngine.UI
     {
         public enum Mode { None, Automatic, Explicit }
         public Mode mode;
-        public Selectable selectOnUp, selectOnDown, selectOnLeft, selectOnRight;
+        public Selectable selectOnUp, selectOnDown;
     }
 
     public class Selectable : MonoBehaviour, IPointerDownHandler, IPointerUpHandler, ISelectHandler, IDeselectHandler, IMoveHandler
@@ -135,18 +135,14 @@ namespace UnityEngine.UI
             {
                 MoveDirection.Up => FindSelectableOnUp(),
                 MoveDirection.Down => FindSelectableOnDown(),
-                MoveDirection.Left => FindSelectableOnLeft(),
-                MoveDirection.Right => FindSelectableOnRight(),
                 _ => null,
             };
             if (target && target.IsInteractable()) eventData.eventSystem?.SetSelectedGameObject(target.gameObject);
         }
 
-        // Only explicit navigation has targets here.
+        // Only explicit up and down navigation has targets here.
         public virtual Selectable FindSelectableOnUp() => navigation.mode == Navigation.Mode.Explicit ? navigation.selectOnUp : null;
         public virtual Selectable FindSelectableOnDown() => navigation.mode == Navigation.Mode.Explicit ? navigation.selectOnDown : null;
-        public virtual Selectable FindSelectableOnLeft() => navigation.mode == Navigation.Mode.Explicit ? navigation.selectOnLeft : null;
-        public virtual Selectable FindSelectableOnRight() => navigation.mode == Navigation.Mode.Explicit ? navigation.selectOnRight : null;
 
         protected virtual void OnDisable() { }
     }

@@ -653,10 +653,10 @@ namespace UnityEngine.AddressableAssets
         /// <summary>The host's asset table: key to asset.</summary>
         public static readonly Dictionary<object, object> table = new Dictionary<object, object>();
         /// <summary>How many frames a load takes.</summary>
-        public static int loadFrames = 2;
+        private const int LoadFrames = 2;
 
         public static AsyncOperationHandle<T> LoadAssetAsync<T>(object key) =>
-            new AsyncOperationHandle<T>(new AsyncOperation { key = key, doneFrame = Time.frameCount + loadFrames });
+            new AsyncOperationHandle<T>(new AsyncOperation { key = key, doneFrame = Time.frameCount + LoadFrames });
         public static void Release<T>(AsyncOperationHandle<T> handle) => handle.operation.released = true;
     }
 
