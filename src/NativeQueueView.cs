@@ -864,6 +864,7 @@ namespace CommandQueue
             scoreboardLayer = scoreboard.GetComponentInParent<UILayerKey>();
             controllerUser = null;
             controllerFocusPending = true;
+            openedWithController = false;
             openFrame = Time.frameCount;
             UpdateControllerHints();
             // Unsubscribing first keeps repeated opens from registering the handler twice.
@@ -984,6 +985,9 @@ namespace CommandQueue
             }
             // No input is handled on the frame Open ran.
             if (Time.frameCount == openFrame) return;
+            // This can run before the view's Update, so a queue that a cube has just changed is
+            // shown before focus is put on its stacks.
+            if (queueVisible) RefreshQueue();
             // Taking control covers the first frame of ownership and any frame after focus was
             // marked pending, such as after a close or loss of ownership.
             var takingControl = controllerFocusPending || !controllerWasActive;

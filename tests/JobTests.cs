@@ -202,6 +202,25 @@ public sealed class JobTests
         Assert.DoesNotContain("paused", screens[7]);
     }
 
+    [Fact]
+    public void Gamepad_FocusOnAStackFollowsAQueueThatACubeHasJustChanged()
+    {
+        // The cube takes Syringe after the frame's input; the next press finds Ukulele's stack first.
+        Assert.Contains(">* queue:Ukulele", LastScreen(Play(content.Concat(new[]
+        {
+            "start", "tap Back", "tap DPadDown", "tap DPadDown", "tap A", "tap RightTrigger", "tap A", "tap DPadUp", "tap DPadRight",
+            "tap Back", "down Tab", "frame", "cube Syringe", "frame", "tap DPadLeft", "show",
+        }).ToArray())));
+    }
+
+    [Fact]
+    public void Gamepad_TheFirstPressAfterEachMouseOpenFocusesTheQueueTab()
+    {
+        string output = Play(content.Concat(new[]
+            { "start", "down Tab", "frame", "tap DPadRight", "show", "up Tab", "frame 2", "down Tab", "frame", "tap DPadRight", "show" }).ToArray());
+        Assert.Equal(2, output.Split(">* (RightBumper)  COMMAND QUEUE").Length - 1);
+    }
+
     // From Item 12, a press moves at once; at Sensitivity 100 the first repeat waits 0.175 s (10.5
     // frames) and later ones 0.08 s, at 200 half as long.
     internal static readonly string[] ItemRow = Enumerable.Range(10, 8).Select(i => "item RoR2.BaseContent Tier1 Item " + i).ToArray();

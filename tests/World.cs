@@ -12,7 +12,8 @@ namespace CommandQueue.Tests;
 [CollectionDefinition("World")]
 public sealed class World
 {
-    /// <summary>Plays the lines on a fresh host and returns what it printed; every line must be understood.</summary>
+    /// <summary>Plays the lines on a fresh host and returns what it printed; every line must be understood and
+    /// run without an exception.</summary>
     internal static string Play(params string[] lines) =>
         PlayIn(Path.Combine(Path.GetTempPath(), "commandqueue-tests", Guid.NewGuid().ToString("N")), lines);
 
@@ -34,6 +35,7 @@ public sealed class World
         finally { Console.SetOut(console); }
         Assert.DoesNotContain("[host] nothing on screen", output.ToString());
         Assert.DoesNotContain("[host] unknown line", output.ToString());
+        Assert.DoesNotContain("[Exception]", output.ToString());
         return output.ToString();
     }
 
