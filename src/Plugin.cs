@@ -24,7 +24,7 @@ namespace CommandQueue;
 
 [BepInPlugin(PluginId, PluginName, "0.5.9")]
 [BepInDependency("___riskofthunder.RoR2BepInExPack")]
-[BepInDependency("com.Gorakh.ItemQualities", BepInDependency.DependencyFlags.SoftDependency)]
+[BepInDependency(QualityPluginId, BepInDependency.DependencyFlags.SoftDependency)]
 [BepInDependency(RiskOfOptionsId, BepInDependency.DependencyFlags.SoftDependency)]
 [BepInDependency(LookingGlassId, BepInDependency.DependencyFlags.SoftDependency)]
 public sealed class Plugin : BaseUnityPlugin {
@@ -466,27 +466,27 @@ public sealed class Plugin : BaseUnityPlugin {
             queues = new TierQueues<QueueGroup, PickupIndex>();
         }
         if (!queueView) {
-            GameObject object_ = new GameObject("CommandQueueView", typeof(RectTransform));
+            GameObject viewObject = new GameObject("CommandQueueView", typeof(RectTransform));
             // Kept inactive until Initialize has run, so the added components aren't enabled
             // against an uninitialised view.
-            object_.SetActive(false);
-            object_.layer = scoreboard.gameObject.layer;
-            object_.transform.SetParent(scoreboard.transform, false);
+            viewObject.SetActive(false);
+            viewObject.layer = scoreboard.gameObject.layer;
+            viewObject.transform.SetParent(scoreboard.transform, false);
             try {
-                NativeQueueView view = object_.AddComponent<NativeQueueView>();
+                NativeQueueView view = viewObject.AddComponent<NativeQueueView>();
                 view.Initialize(this, scoreboard);
                 if (scoreboard.GetComponentInParent<MPEventSystemProvider>()) {
-                    object_.AddComponent<MPEventSystemLocator>();
-                    object_.AddComponent<CursorOpener>();
+                    viewObject.AddComponent<MPEventSystemLocator>();
+                    viewObject.AddComponent<CursorOpener>();
                 }
                 else Logger.LogWarning("Could not find the scoreboard's event system for the queue cursor.");
-                object_.SetActive(true);
+                viewObject.SetActive(true);
                 queueView = view;
             }
             catch (Exception exception) {
                 Logger.LogError("Could not create the Command Queue scoreboard view: " + exception);
                 // The half-built object is discarded, and the next scoreboard open tries again.
-                Destroy(object_);
+                Destroy(viewObject);
                 return;
             }
         }
