@@ -253,12 +253,12 @@ namespace CommandQueue
         internal void Open()
         {
             scoreboardClosedFrame = -2;
-            var local = scoreboard.GetComponent<MPEventSystemLocator>();
-            eventSystem = local ? local.eventSystem : null;
+            var locator = scoreboard.GetComponent<MPEventSystemLocator>();
+            eventSystem = locator ? locator.eventSystem : null;
             if (!eventSystem)
             {
-                local = GetComponent<MPEventSystemLocator>();
-                eventSystem = local ? local.eventSystem : null;
+                locator = GetComponent<MPEventSystemLocator>();
+                eventSystem = locator ? locator.eventSystem : null;
             }
             BeginControllerOpen();
             itemsDirty = true;
@@ -302,12 +302,12 @@ namespace CommandQueue
             // An inactive scoreboard object means the whole scoreboard closed, not just this view.
             // The frame is recorded for HasJustClosedFor, and the selection is then cleared
             // anywhere under the scoreboard rather than only under this view.
-            var targetingScoreboardStrip = scoreboard && !scoreboard.gameObject.activeInHierarchy;
-            if (targetingScoreboardStrip) scoreboardClosedFrame = Time.frameCount;
+            var scoreboardClosed = scoreboard && !scoreboard.gameObject.activeInHierarchy;
+            if (scoreboardClosed) scoreboardClosedFrame = Time.frameCount;
             hoveredTile = null;
             ClearPickupDetails();
             EndControllerOpen();
-            var clearParent = targetingScoreboardStrip ? scoreboard.transform : root;
+            var clearParent = scoreboardClosed ? scoreboard.transform : root;
             ClearSelectionUnder(clearParent);
             RestoreScoreboardGraphics();
         }
@@ -1647,18 +1647,18 @@ namespace CommandQueue
         private void LayoutTierStrip(int count)
         {
             tierCount = count;
-            var viewport = tierViewport.rect.width;
+            var viewportWidth = tierViewport.rect.width;
             // Each tab is at least 114 units wide, so a long tier list overflows and scrolls. The
             // viewport spans .02 to .98 of the 1280-wide panel, about 1228.8 units. Five tabs get
             // 245.8 each and fill it exactly. Twelve tabs would get 102.4, are raised to 114, and
             // make a 1368-wide bar with 139.2 units hidden.
-            tierWidth = Mathf.Max(114, viewport / Math.Max(1, count));
+            tierWidth = Mathf.Max(114, viewportWidth / Math.Max(1, count));
             tierBar.sizeDelta = new(tierWidth * count, 0);
             // The scroll position is clamped between (viewport − bar width) and 0. Without this, a
             // strip that shrank after a rebuild could stay scrolled past its end. In the
             // twelve-tab example the range is [−139.2, 0].
             tierBar.anchoredPosition = new(
-                Mathf.Clamp(tierBar.anchoredPosition.x, Mathf.Min(0, viewport - tierBar.sizeDelta.x), 0), 0);
+                Mathf.Clamp(tierBar.anchoredPosition.x, Mathf.Min(0, viewportWidth - tierBar.sizeDelta.x), 0), 0);
             for (var i = 0; i < count; i++)
             {
                 ((QueueButton)tierTabs[i].button).Focus = new(QueueSection.Tiers, i);
