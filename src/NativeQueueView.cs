@@ -220,12 +220,12 @@ namespace CommandQueue
             var queueViewport = Rect("Queued items", panel, .02f, .675f, .98f, .785f);
             // The queue row holds 16 columns by 1 row, and the item grid below holds 8 by 5.
             // CycleTier relies on that 8.
-            queueGrid = CreateGrid(queueViewport, "Queue scroll", 16, 1, CreateQueueTile, BindQueueTile);
+            queueGrid = CreateGrid(queueViewport, "Queue scroll", QueueNavigation.StackColumns, 1, CreateQueueTile, BindQueueTile);
 
             itemTitle = Label(panel, "AVAILABLE ITEMS", 18, TextAlignmentOptions.MidlineLeft, Color.white);
             Place(itemTitle.rectTransform, .02f, .625f, .54f, .670f);
             var itemViewport = Rect("Available items", panel, .02f, .085f, .730f, .620f);
-            itemGrid = CreateGrid(itemViewport, "Item scroll", 8, 5, CreateItemTile, BindItemTile);
+            itemGrid = CreateGrid(itemViewport, "Item scroll", QueueNavigation.PickColumns, 5, CreateItemTile, BindItemTile);
             emptyItemsLabel = Label(itemViewport, "", 18, TextAlignmentOptions.TopLeft, Muted);
             Place(emptyItemsLabel.rectTransform, 0, 0, 0.96f, 0.98f);
 
@@ -889,7 +889,7 @@ namespace CommandQueue
             playersTabLabel.text = TabText("PLAYERS", 29);
             queueTabLabel.text = TabText("COMMAND QUEUE", 30);
             controllerCloseHint.text = IsGamepad
-                ? ControllerGlyph("info", "SCOREBOARD") + "  CLOSE" : "";
+                ? ControllerGlyph(Plugin.ScoreboardAction, "SCOREBOARD") + "  CLOSE" : "";
             confirmHint = ControllerGlyph(14, "CONFIRM");
             backHint = ControllerGlyph(15, "BACK");
             UpdateShortcutHint();
@@ -1098,8 +1098,8 @@ namespace CommandQueue
                 heldDirection = MoveDirection.None;
                 // Seeds the held flags from the previous sample, so a trigger already past 0.6
                 // when the device changes counts as already held.
-                leftTriggerHeld = shortcutGamepad?.leftTrigger?.valuePrev >= 0.6f;
-                rightTriggerHeld = shortcutGamepad?.rightTrigger?.valuePrev >= 0.6f;
+                leftTriggerHeld = shortcutGamepad?.leftTrigger?.valuePrev >= QueueNavigation.TriggerPressPoint;
+                rightTriggerHeld = shortcutGamepad?.rightTrigger?.valuePrev >= QueueNavigation.TriggerPressPoint;
                 UpdateControllerHints();
             }
             if (shortcutGamepad == null) return QueueShortcut.None;
@@ -1221,7 +1221,7 @@ namespace CommandQueue
             // The item grid has 8 columns, so this keeps the current column across the tier
             // change. Pick 19 gives column 3. A focus outside Picks gives −1.
             var pickIndex = selected && selected.Focus.Section == QueueSection.Picks
-                ? selected.Focus.Index % 8 : -1;
+                ? selected.Focus.Index % QueueNavigation.PickColumns : -1;
             if (pickIndex >= 0)
             {
                 queueFocus = new(QueueSection.Picks, pickIndex);

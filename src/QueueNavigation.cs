@@ -132,8 +132,8 @@ internal sealed class QueueNavigation
 
     private QueueFocus Across(QueueSection start, float x, int step, QueueFocus fallback = default)
     {
-        // Stops at 4, so RemoveStack is never a target.
-        for (int section = (int)start; section >= 0 && section <= 4; section += step)
+        // Stops at Picks, so RemoveStack is never a target.
+        for (int section = (int)start; section >= 0 && section <= (int)QueueSection.Picks; section += step)
         {
             QueueSection target = (QueueSection)section;
             int count = Count(target);
